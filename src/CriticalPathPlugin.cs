@@ -64,12 +64,35 @@ public class CriticalPathPlugin : BaseUnityPlugin
     private static readonly AccessTools.FieldRef<Player, HashSet<string>> KnownMaterial =
         AccessTools.FieldRefAccess<Player, HashSet<string>>("m_knownMaterial");
 
-    private static readonly Gate[] Gates = { };
+    private static readonly Gate[] Gates =
+    {
+        new Gate("PickaxeAntler", "CopperOre", "Mine copper deposits in the Black Forest", ""),
+        new Gate("PickaxeAntler", "TinOre", "Mine tin on the Black Forest's shores", ""),
+        new Gate("PickaxeAntler", "IronScrap", "Dig up muddy scrap piles in the Swamp's sunken crypts", "gd_king"),
+        new Gate("PickaxeIron", "SilverOre", "Mine the silver veins the wishbone finds in the Mountains", "Bonemass")
+    };
 
     /// <summary>
     /// NextBoss takes the first undefeated entry, so list bosses in fight order.
     /// </summary>
-    private static readonly Boss[] Bosses = { };
+    private static readonly Boss[] Bosses =
+    {
+        new Boss("Eikthyr", 6f, "It charges, and its lightning strikes around it.", NoResistance, ShieldUse.Parry,
+            new Need("TrophyDeer", 2, "Hunted from deer in the Meadows")),
+        new Boss("gd_king", 18f, "Fire hurts it most, and its pillars shelter you from its vines.", NoResistance, ShieldUse.Parry,
+            new Need("AncientSeed", 3, "Taken from greydwarf nests in the Black Forest")),
+        new Boss("Bonemass", 24f, "Blunt damage hurts it most.", HitData.DamageType.Poison, ShieldUse.Strongest,
+            new Need("WitheredBone", 10, "Found in the sunken crypts of the Swamp")) { ResistAgainst = "its poison" },
+        new Boss("Dragon", 42f, "Fight it from range while it flies.", HitData.DamageType.Frost, ShieldUse.None,
+            new Need("DragonEgg", 3, "Taken from nests on Mountain peaks")) { Ranged = true, ResistAgainst = "its frost breath" },
+        new Boss("GoblinKing", 60f, "It stays in place while it casts.", HitData.DamageType.Fire, ShieldUse.Strongest,
+            new Need("GoblinTotem", 5, "Taken from fuling villages in the Plains")) { ResistAgainst = "its fire" },
+        new Boss("SeekerQueen", 78f, "It waits behind a sealed door.", NoResistance, ShieldUse.Parry,
+            new Need("DvergrKey", 1, "Crafted from fragments found in the infested mines"))
+        {
+            Find = "Open the sealed door of an infested citadel in the Mistlands."
+        }
+    };
 
     /// <summary>
     /// A zero damage type marks a boss that needs no resistance. Strongest is then skipped and Have
@@ -78,9 +101,84 @@ public class CriticalPathPlugin : BaseUnityPlugin
     private const HitData.DamageType NoResistance = 0;
 
     // By prefab: where a part for a crafted boss offering is found.
-    private static readonly Dictionary<string, string> FoundParts = new Dictionary<string, string>();
+    private static readonly Dictionary<string, string> FoundParts = new Dictionary<string, string>
+    {
+        { "DvergrKeyFragment", "Found in the infested mines of the Mistlands" }
+    };
 
-    private static readonly Journey[] Journeys = { };
+    private static readonly Journey[] Journeys =
+    {
+        new Journey("Eikthyr", "Meadows",
+            new Step[]
+            {
+                new Step("piece_workbench", "Crafts your first tools and weapons."),
+                new Step("Bow", "Hunts deer from range.")
+            },
+            new Dictionary<string, string>
+            {
+                { "TrophyDeer", "Hunted from {Deer} in the Meadows" },
+                { "Flint", "Picked up along the Meadows' shores" }
+            }),
+        new Journey("gd_king", "Black Forest",
+            new Step[]
+            {
+                new Step("PickaxeAntler", "Mines copper and tin."),
+                new Step("smelter", "Smelts ore into metal."),
+                new Step("forge", "Crafts metal tools and armor.")
+            },
+            new Dictionary<string, string>
+            {
+                { "HardAntler", "Dropped by {Eikthyr}" },
+                { "AncientSeed", "Taken from greydwarf nests in the Black Forest" },
+                { "SurtlingCore", "Found in the Black Forest's burial chambers" }
+            }),
+        new Journey("Bonemass", "Swamp",
+            new Step[]
+            {
+                new Step("Iron", "The metal for stronger tools and armor."),
+                new Step("MaceIron", "Its blunt damage hurts the Swamp's boss most.")
+            },
+            new Dictionary<string, string>
+            {
+                { "CryptKey", "Dropped by {gd_king}" },
+                { "WitheredBone", "Found in the sunken crypts of the Swamp" }
+            }),
+        new Journey("Dragon", "Mountains",
+            new Step[]
+            {
+                new Step("PickaxeIron", "Mines silver."),
+                new Step("ArmorWolfChest", "Armor made from wolf pelts.")
+            },
+            new Dictionary<string, string>
+            {
+                { "Wishbone", "Dropped by {Bonemass}" },
+                { "WolfPelt", "Hunted from {Wolf} in the Mountains" },
+                { "DragonEgg", "Taken from nests on Mountain peaks" }
+            }),
+        new Journey("GoblinKing", "Plains",
+            new Step[]
+            {
+                new Step("BlackMetal", "Smelted from scrap for stronger gear."),
+                new Step("ArrowNeedle", "Strong arrows for fighting from range.")
+            },
+            new Dictionary<string, string>
+            {
+                { "DragonTear", "Dropped by {Dragon}" },
+                { "BlackMetalScrap", "Dropped by {Goblin} in the Plains" },
+                { "GoblinTotem", "Taken from fuling villages in the Plains" }
+            }),
+        new Journey("SeekerQueen", "Mistlands",
+            new Step[]
+            {
+                new Step("blackforge", "Crafts the Mistlands' metal gear."),
+                new Step("piece_magetable", "Crafts magic gear.")
+            },
+            new Dictionary<string, string>
+            {
+                { "YagluthDrop", "Dropped by {GoblinKing}" },
+                { "DvergrKeyFragment", "Found in the infested mines of the Mistlands" }
+            })
+    };
 
     private const string DefaultFind = "Read a Vegvisir to mark its altar on the map.";
     /// <summary>

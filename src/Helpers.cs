@@ -20,6 +20,18 @@ namespace CriticalPath
         public string For = "";
     }
 
+    // The kinds of suggestion, in the order Candidates gathers them. Choose ranks a lower tier first.
+    public enum Tier
+    {
+        Harvest,
+        Journey,
+        Food,
+        Armor,
+        Boss,
+        Comfort,
+        Station
+    }
+
     // One wearable for Best Armor: which slot it fills, how much of the need it
     // meets on its own, and how many materials it costs.
     public class ArmorOption
