@@ -434,6 +434,8 @@ public class Player : Humanoid
         ItemDrop.ItemData.ItemType.Legs, ItemDrop.ItemData.ItemType.Shoulder
     };
 
+    private const float ExtensionReach = 5f;  // how far an extension looks for its station
+
     public static Player m_localPlayer;
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
@@ -500,7 +502,7 @@ public class Player : Humanoid
         Piece.Place(piece, transform.position, this);
         StationExtension extension = piece.GetComponent<StationExtension>();
         List<Piece> nearby = new List<Piece>();
-        Piece.GetAllPiecesInRadius(transform.position, 5f, nearby);
+        Piece.GetAllPiecesInRadius(transform.position, ExtensionReach, nearby);
         CraftingStation station = extension != null && extension.m_craftingStation != null
             ? nearby.Select(near => near.GetComponent<CraftingStation>())
                 .FirstOrDefault(near => near != null && near.m_name == extension.m_craftingStation.m_name)

@@ -257,7 +257,6 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static implicit operator Vector2(Vector3 point) => new Vector2(point.x, point.y);
-        public override string ToString() => $"({x:F1}, {y:F1})";
     }
 
     public struct Vector3
@@ -352,8 +351,7 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
-            Sliced
+            Simple
         }
 
         public Sprite sprite;
