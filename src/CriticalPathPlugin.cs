@@ -769,7 +769,7 @@ public class CriticalPathPlugin : BaseUnityPlugin
             // The cause is named only on the unlocked thing itself, not on a step that merely
             // serves it.
             if (unlocks[index].Value.Length > 0 && unlocks[index].Key == suggestion.Id)
-                suggestion.Reason += " Unlocked by " + Localized(unlocks[index].Value) + ".";
+                suggestion.Reason += " Unlocked by " + Localized(unlocks[index].Value.Split('@')[0]) + ".";
         }
         return goal == null || !goal.Ready ? candidates : PathRules.WhenReady(candidates);
     }

@@ -307,9 +307,10 @@ namespace CriticalPath
         // The entry for a station at a level ("Workbench@1").
         public static string StationEntry(string station, int level) => station + "@" + level;
 
-        // The first entry that is new since last time, without its level.
+        // The first entry that is new since last time; a station keeps its level, so each level
+        // is an arrival of its own.
         public static string NewDiscovery(HashSet<string> before, HashSet<string> now)
-            => (now.FirstOrDefault(candidate => !before.Contains(candidate)) ?? "").Split('@')[0];
+            => now.FirstOrDefault(candidate => !before.Contains(candidate)) ?? "";
 
         // Comfort pieces worth building: every unbuilt piece outside a group, and in
         // each group the best unbuilt piece when it beats the best one already built.

@@ -143,7 +143,7 @@ namespace CriticalPath.Tests
             Host.Frame();
             string unlocks = player.m_customData[UnlocksKey];
             Assert.Contains("$knifeflint|$flint", unlocks);
-            Assert.Contains("$shieldwood|$piece_workbench", unlocks);
+            Assert.Contains("$shieldwood|$piece_workbench@1", unlocks);
             Assert.Contains("Wood shield\nParry Eikthyr's attacks to stagger it for double damage. Unlocked by Workbench.", World.Panel());
             player.AddKnownRecipe(ObjectDB.instance.m_recipes.First(recipe => recipe.m_item.name == "KnifeFlint"));
             Assert.Equal(unlocks, player.m_customData[UnlocksKey]);

@@ -162,10 +162,10 @@ namespace CriticalPath.Tests
         }
 
         [Fact]
-        public void NewDiscoveryStripsTheStationLevel()
+        public void NewDiscoveryKeepsTheStationLevel()
         {
             HashSet<string> before = new HashSet<string> { "Wood", PathRules.StationEntry("Forge", 1) };
-            Assert.Equal("Forge", PathRules.NewDiscovery(before, new HashSet<string>(before) { PathRules.StationEntry("Forge", 2) }));
+            Assert.Equal("Forge@2", PathRules.NewDiscovery(before, new HashSet<string>(before) { PathRules.StationEntry("Forge", 2) }));
             Assert.Equal("", PathRules.NewDiscovery(before, new HashSet<string> { "Wood" }));
         }
 
