@@ -74,7 +74,6 @@ public class Minimap : MonoBehaviour
 
     public enum PinType
     {
-        Icon0,
         Boss
     }
 
@@ -82,17 +81,11 @@ public class Minimap : MonoBehaviour
     {
         public string m_name;
         public PinType m_type;
-        public Vector3 m_pos;
     }
 
     private void Awake() => instance = this;
 
-    public PinData AddPin(Vector3 pos, PinType type, string name)
-    {
-        PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos };
-        m_pins.Add(pin);
-        return pin;
-    }
+    public void AddPin(PinType type, string name) => m_pins.Add(new PinData { m_name = name, m_type = type });
 }
 
 public class MessageHud
