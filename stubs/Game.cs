@@ -185,8 +185,7 @@ public class Piece : MonoBehaviour
     {
         None = 0,
         Fire,
-        Bed,
-        Chair
+        Bed
     }
 
     public enum PieceCategory
