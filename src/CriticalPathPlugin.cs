@@ -1177,13 +1177,13 @@ public class CriticalPathPlugin : BaseUnityPlugin
             step = plan.Planner.Make(item);
             if (step == null) return FindFor(plan, goal.Journey, item, Localized(item) + label, Tier.Boss);
             // When nothing blocks the goal, the first material missing from stock is pointed at
-            // instead. It is suggested itself if it needs no step, and its own step otherwise. A
-            // missing material with no known way to make it gives a null step, and ForGoal then
-            // drops the suggestion.
+            // instead. It is suggested itself if it needs no step, as a raw material never does,
+            // and its own step otherwise. A missing material whose recipe can't be followed gives
+            // a null step, and ForGoal then drops the suggestion.
             string short1 = step == "" ? making.Materials.FirstOrDefault(material => !stock.TryGetValue(material, out int carried) || carried <= 0) : null;
             if (short1 != null)
             {
-                string fund = plan.Planner.Make(short1);
+                string fund = plan.Planner.Makings.ContainsKey(short1) ? plan.Planner.Make(short1) : "";
                 step = fund == "" ? short1 : fund;
             }
         }

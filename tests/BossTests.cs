@@ -19,6 +19,11 @@ namespace CriticalPath.Tests
                 + "Still to bring: 2 Deer trophy.\n", panel);
             Assert.Contains("\n\nWood shield\nParry Eikthyr's attacks to stagger it for double damage.", panel);
             Assert.Contains("\n\nFlint knife\nHits Eikthyr's weakness to pierce.", panel);
+            // With the wood spent, the shield is still wanted and the wood is pointed at.
+            player.GetInventory().AddItem(World.Prefab("Wood"), -20);
+            Host.Frame();
+            Assert.Contains("Needs a shield.", World.Panel());
+            Assert.Contains("\n\nWood\nNeeded for Wood shield.", World.Panel());
         }
 
         [Fact]
