@@ -305,7 +305,7 @@ namespace CriticalPath
             => costs.All(cost => stock.TryGetValue(cost.Key, out var amount) && amount >= cost.Value);
 
         // The entry for a station at a level ("Workbench@1").
-        public static string StationEntry(string station, int level) => station + "@" + level;
+        public static string StationEntry(string station, int level) => station + LevelSeparator + level;
 
         // The first entry that is new since last time; a station keeps its level, so each level
         // is an arrival of its own.
@@ -330,21 +330,21 @@ namespace CriticalPath
         }
 
         // Config values save as compact strings (";" separates records, "|" the fields).
-        public static HashSet<string> ParseSet(string text)
-            => new HashSet<string>((text ?? "").Split(';').Where(id => id.Length > 0));
         /// <summary>
         /// Null text parses as an empty set, and empty ids are dropped.
         /// </summary>
-        public static string FormatSet(IEnumerable<string> ids) => string.Join(";", ids.ToArray());
+        public static HashSet<string> ParseSet(string text)
+            => new HashSet<string>((text ?? "").Split(RecordSeparator).Where(id => id.Length > 0));
+        public static string FormatSet(IEnumerable<string> ids) => string.Join(RecordSeparator, ids.ToArray());
 
         /// <summary>
         /// Ids and times must not contain ';' or '|' or they won't survive a round trip. Records
         /// without exactly two fields, or with an empty id, are dropped.
         /// </summary>
         public static List<KeyValuePair<string, string>> ParseUnlocks(string text)
-            => (text ?? "").Split(';').Select(record => record.Split('|')).Where(fields => fields.Length == 2 && fields[0].Length > 0)
+            => (text ?? "").Split(RecordSeparator).Select(record => record.Split(FieldSeparator)).Where(fields => fields.Length == 2 && fields[0].Length > 0)
                    .Select(fields => new KeyValuePair<string, string>(fields[0], fields[1])).ToList();
         public static string FormatUnlocks(IEnumerable<KeyValuePair<string, string>> unlocks)
-            => string.Join(";", unlocks.Select(pair => pair.Key + "|" + pair.Value).ToArray());
+            => string.Join(RecordSeparator, unlocks.Select(pair => pair.Key + FieldSeparator + pair.Value).ToArray());
     }
 }
