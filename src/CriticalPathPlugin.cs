@@ -396,7 +396,7 @@ public class CriticalPathPlugin : BaseUnityPlugin
         textRect.anchorMin = Vector2.zero;
         textRect.anchorMax = Vector2.one;
         textRect.offsetMin = new Vector2(Padding, Padding);
-        textRect.offsetMax = new Vector2(-14f, -14f);
+        textRect.offsetMax = new Vector2(-Padding, -Padding);
         TextMeshProUGUI label = textHolder.AddComponent<TextMeshProUGUI>();
         // The first text under the crafting window that has a font, including inactive ones.
         // Without one the label keeps TextMeshPro's default font.
@@ -784,7 +784,7 @@ public class CriticalPathPlugin : BaseUnityPlugin
             string item = Shared(gate.Target).m_name;
             // Known materials and boss offerings are left to other goals.
             if (player.IsMaterialKnown(item) || offerings.Contains(gate.Target)) continue;
-            Suggestion suggestion = plan.ForGoal(item, "gather:" + item, plan.Planner.Get(item), Tier.Harvest, Localized(item), "");
+            Suggestion suggestion = plan.ForGoal(item, Planner.GatherPrefix + item, plan.Planner.Get(item), Tier.Harvest, Localized(item), "");
             if (suggestion != null) yield return suggestion;
         }
     }
@@ -1195,7 +1195,7 @@ public class CriticalPathPlugin : BaseUnityPlugin
         };
         // A gather step keeps its own id and an empty reason, so Describe writes the gate's
         // where-and-tool text instead of the boss reason.
-        bool drop = step != null && step.StartsWith("gather:");
+        bool drop = step != null && step.StartsWith(Planner.GatherPrefix);
         return plan.ForGoal(item, drop ? step : item, step, Tier.Boss, Localized(item) + label, drop ? "" : reason);
     }
 
@@ -1538,7 +1538,7 @@ public class CriticalPathPlugin : BaseUnityPlugin
         // clears it.
         lastCause = PathRules.NewDiscovery(seenKnowledge, Knowledge(__instance));
         dirty |= lastCause.Length > 0;
-        if (!CriticalPathPlugin.materialUses.Value) return;
+        if (!materialUses.Value) return;
         // Any error while listing uses is only logged, so it never escapes into the game's recipe
         // update.
         try
@@ -1549,7 +1549,7 @@ public class CriticalPathPlugin : BaseUnityPlugin
         }
         catch (Exception error)
         {
-            CriticalPathPlugin.log.LogWarning("Couldn't list what a new material is used for: " + error);
+            log.LogWarning("Couldn't list what a new material is used for: " + error);
         }
     }
 
@@ -1587,11 +1587,11 @@ public class CriticalPathPlugin : BaseUnityPlugin
         if (uses.Count == 0) return;
         string list = string.Join(", ", uses.Take(MaxUses).ToArray()) +
             (uses.Count > MaxUses ? " and " + (uses.Count - MaxUses) + " more" : "");
-        string name = CriticalPathPlugin.Localized(material);
-        CriticalPathPlugin.log.LogInfo(name + " is used for " + string.Join(", ", uses.ToArray()));
+        string name = Localized(material);
+        log.LogInfo(name + " is used for " + string.Join(", ", uses.ToArray()));
         player.Message(MessageHud.MessageType.TopLeft, name + ": used for " + list);
-        CriticalPathPlugin.lastMaterial = "<color=#ffcc66>New: " + name + "</color>\nUsed for " + list + ".";
-        CriticalPathPlugin.dirty = true;
+        lastMaterial = "<color=#ffcc66>New: " + name + "</color>\nUsed for " + list + ".";
+        dirty = true;
     }
 
     [HarmonyPostfix]
@@ -1952,9 +1952,9 @@ public class CriticalPathPlugin : BaseUnityPlugin
         {
             Suggestion suggestion;
             // Checked in this order: gather, upgrade, piece, recipe, then conversion text.
-            if (id.StartsWith("gather:"))
+            if (id.StartsWith(Planner.GatherPrefix))
             {
-                string item = id.Substring("gather:".Length);
+                string item = id.Substring(Planner.GatherPrefix.Length);
                 // Gather ids come only from open gates, so the target is always in gatesByTarget.
                 // The indexer throws for any other.
                 Gate gate = gatesByTarget[item];
