@@ -1180,11 +1180,11 @@ public class CriticalPathPlugin : BaseUnityPlugin
             // instead. It is suggested itself if it needs no step, as a raw material never does,
             // and its own step otherwise. A missing material whose recipe can't be followed gives
             // a null step, and ForGoal then drops the suggestion.
-            string short1 = step == "" ? making.Materials.FirstOrDefault(material => !stock.TryGetValue(material, out int carried) || carried <= 0) : null;
-            if (short1 != null)
+            string shortMaterial = step == "" ? making.Materials.FirstOrDefault(material => !stock.TryGetValue(material, out int carried) || carried <= 0) : null;
+            if (shortMaterial != null)
             {
-                string fund = plan.Planner.Makings.ContainsKey(short1) ? plan.Planner.Make(short1) : "";
-                step = fund == "" ? short1 : fund;
+                string materialStep = plan.Planner.Makings.ContainsKey(shortMaterial) ? plan.Planner.Make(shortMaterial) : "";
+                step = materialStep == "" ? shortMaterial : materialStep;
             }
         }
         else if (plan.Planner.Gathers.ContainsKey(item) && plan.Planner.Get(item) != "") step = plan.Planner.Get(item);
@@ -1195,8 +1195,8 @@ public class CriticalPathPlugin : BaseUnityPlugin
         };
         // A gather step keeps its own id and an empty reason, so Describe writes the gate's
         // where-and-tool text instead of the boss reason.
-        bool drop = step != null && step.StartsWith(Planner.GatherPrefix);
-        return plan.ForGoal(item, drop ? step : item, step, Tier.Boss, Localized(item) + label, drop ? "" : reason);
+        bool gathering = step != null && step.StartsWith(Planner.GatherPrefix);
+        return plan.ForGoal(item, gathering ? step : item, step, Tier.Boss, Localized(item) + label, gathering ? "" : reason);
     }
 
     private static Suggestion PartsToCollect(Plan plan, Dictionary<string, int> stock, BossGoal goal, Shortfall missing)
