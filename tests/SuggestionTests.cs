@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CriticalPath.Tests
 {
-    // Job 4: the suggestions on the panel, each world arranged so the case under test makes it on.
+    // The suggestions on the panel, each world arranged so the case under test makes it on.
     public class SuggestionTests
     {
         [Fact]
